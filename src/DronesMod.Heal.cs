@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace DronesMod
+{
+    public class HealDroneLogic : StunDroneLogic
+    {
+    }
+}
