@@ -178,7 +178,7 @@ namespace DronesMod
             System.Text.StringBuilder sb=new System.Text.StringBuilder("[StunDrone] torque members: ");
             foreach(var m in GetComponentsInChildren<MonoBehaviour>(true))
             {
-                if(m==null) continue;
+                if(m==null || m==this) continue; // own torqueLogged flag would be cleared too
                 for(var t=m.GetType();t!=null && t!=typeof(MonoBehaviour);t=t.BaseType)
                     foreach(var f in t.GetFields(RB|BindingFlags.DeclaredOnly))
                     {

@@ -130,17 +130,17 @@ public class Host
 
     string Player(string[] w)
     {
-        bool remote = w.Contains("remote");
+        bool remote = w.Contains("remote") || local != null;
         int hp = w.Length > 2 && w[2] != "remote" ? (int)Num(w[2]) : 100;
         PlayerAvatar p = Prefabs.Player(w[1], hp, NextSlot(), !remote);
         things[w[1]] = p.gameObject;
-        if (local == null && !remote)
+        if (!remote)
         {
             local = p;
             Camera.main.transform.SetParent(p.transform, false);
             Camera.main.transform.localPosition = new Vector3(0f, 1.6f, 0f);
         }
-        return "player " + w[1] + " hp " + hp + (remote ? " (remote)" : p == local ? " (local)" : "");
+        return "player " + w[1] + " hp " + hp + (remote ? " (remote)" : " (local)");
     }
 
     string Shop()
@@ -182,7 +182,7 @@ public class Host
         return "items:\n" + string.Join("\n", sm.itemDictionary.Values.Select(i =>
         {
             sm.itemsPurchased.TryGetValue(i.itemName, out int n);
-            return string.Format(CultureInfo.InvariantCulture, "  {0} ({1}) value {2}-{3}, in shop {4}, purchased {5}",
+            return string.Format(CultureInfo.InvariantCulture, "  {0} ({1}) value {2:0.###}-{3:0.###}, in shop {4}, purchased {5}",
                 i.itemName, i.itemAssetName, i.value.valueMin, i.value.valueMax, i.maxAmountInShop, n);
         }));
     }
@@ -235,7 +235,7 @@ public class Host
             bool badge = health.GetComponentsInChildren<RawImage>().Any(r => r.name == "DefenseDroneShieldIcon");
             sb.AppendFormat("\n  hud: health colour {0}, shield badge {1}", hp.color, badge);
         }
-        foreach (TextMesh t in UnityEngine.Object.FindObjectsByType<TextMesh>(FindObjectsSortMode.None).Where(t => t.color.r + t.color.g + t.color.b > 0f))
+        foreach (TextMesh t in UnityEngine.Object.FindObjectsByType<TextMesh>(FindObjectsSortMode.None).Where(t => t.color.a > 0f && t.color.r + t.color.g + t.color.b > 0f))
             sb.AppendFormat("\n  text '{0}' {1}", t.text, t.color);
         int popups = UnityEngine.Object.FindObjectsByType<LuckIconPopup>(FindObjectsSortMode.None).Length;
         if (popups > 0) sb.Append("\n  luck icon popups: " + popups);
