@@ -87,15 +87,7 @@ namespace BepInEx.Configuration
 {
     public class ConfigEntry<T>
     {
-        public string Section { get; }
-        public string Key { get; }
-        public string Description { get; }
-        public T DefaultValue { get; }
         public T Value { get; set; }
-        internal ConfigEntry(string section, string key, T defaultValue, string description)
-        {
-            Section = section; Key = key; DefaultValue = defaultValue; Value = defaultValue; Description = description;
-        }
     }
 
     /// <summary>
@@ -127,7 +119,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var e = new ConfigEntry<T>(section, key, defaultValue, description);
+            var e = new ConfigEntry<T> { Value = defaultValue };
             if (read.TryGetValue(section + "\n" + key, out string text))
                 try { e.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); } catch (FormatException) { }
             entries.Add(() => section + "\n## " + description + "\n# Setting type: " + typeof(T).Name + "\n# Default value: "

@@ -79,7 +79,6 @@ namespace UnityEngine
         public Transform transform { get; }
         public int layer { get; set; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] components)
         {

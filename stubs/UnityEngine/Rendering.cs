@@ -106,7 +106,6 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height) { }
         internal void Resize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; }
         public void SetPixel(int x, int y, Color color) { pixels[y * width + x] = color; }
-        public Color GetPixel(int x, int y) { return pixels[y * width + x]; }
         public void Apply() { }
     }
 
@@ -127,11 +126,9 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public float pixelsPerUnit { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
-            return new Sprite { texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit, name = texture.name };
+            return new Sprite { texture = texture, name = texture.name };
         }
     }
 
