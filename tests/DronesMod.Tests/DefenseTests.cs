@@ -25,9 +25,7 @@ namespace DronesMod.Tests
             GameObject me = w.Host.Find("me");
             PlayerHealth health = me.GetComponent<PlayerHealth>();
             string hudColour = Hp.color.ToString();
-            GameObject drone = w.Buy("Defense Drone", "me");
-            w.Host.Wait(2.1f);
-            w.Run("on Defense Drone");
+            GameObject drone = w.BuyOn("Defense Drone", "me");
             w.Host.Wait(0.3f);
             Assert.True(Glows(me));
             Assert.Equal(new Color(0.14f, 0.66f, 1f, 1f).ToString(), Hp.color.ToString());
@@ -74,9 +72,7 @@ namespace DronesMod.Tests
             {
                 string p = w.Spawn("player");
                 string hudColour = Hp.color.ToString();
-                GameObject drone = w.Buy("Defense Drone", p);
-                w.Host.Wait(2.1f);
-                w.Run("on Defense Drone");
+                GameObject drone = w.BuyOn("Defense Drone", p);
                 w.Host.Wait(0.3f);
                 Assert.True(Glows(w.Host.Find(p)));
                 Assert.Equal(hudColour, Hp.color.ToString());

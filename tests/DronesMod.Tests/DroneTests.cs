@@ -17,9 +17,7 @@ namespace DronesMod.Tests
         {
             string p = w.Spawn("player");
             PlayerTumble tumble = w.Get<PlayerTumble>(p);
-            GameObject drone = w.Buy("Stun Drone", p);
-            w.Host.Wait(2.1f);
-            w.Run("on Stun Drone");
+            GameObject drone = w.BuyOn("Stun Drone", p);
             w.Host.Wait(0.5f);
             Assert.True(tumble.isTumbling);
             w.Host.Wait(1f);
@@ -36,9 +34,7 @@ namespace DronesMod.Tests
         public void StunDroneHoldsAMonsterStunnedAndOffReleasesItAtOnce()
         {
             string e = w.Spawn("enemy");
-            GameObject drone = w.Buy("Stun Drone", e);
-            w.Host.Wait(2.1f);
-            w.Run("on Stun Drone");
+            GameObject drone = w.BuyOn("Stun Drone", e);
             w.Host.Wait(0.5f);
             Assert.True(w.Get<Enemy>(e).IsStunned());
             w.Run("off Stun Drone");
@@ -77,9 +73,7 @@ namespace DronesMod.Tests
         public void ReleaseOnDetachDecidesWhetherTheStunOutlivesTheBeam()
         {
             string e = w.Spawn("enemy");
-            GameObject drone = w.Buy("Stun Drone", e);
-            w.Host.Wait(2.1f);
-            World.Switch(drone, true);
+            GameObject drone = w.BuyOn("Stun Drone", e);
             w.Host.Wait(0.3f);
             w.Get<PhysGrabObject>(e).OverrideDroneTargetDisable(10f);
             w.Host.Wait(0.4f);
@@ -97,9 +91,7 @@ namespace DronesMod.Tests
         {
             string p = w.Spawn("player");
             w.Run("hurt " + p + " 50");
-            GameObject drone = w.Buy("Heal Drone", p);
-            w.Host.Wait(2.1f);
-            w.Run("on Heal Drone");
+            GameObject drone = w.BuyOn("Heal Drone", p);
             w.Host.Wait(1.1f);
             Assert.Equal(60, w.Get<PlayerHealth>(p).health);
             Assert.Equal(1, drone.GetComponent<StunDroneLogic>().charge);
@@ -111,9 +103,7 @@ namespace DronesMod.Tests
         {
             string p = w.Spawn("player");
             w.Run("hurt " + p + " 3");
-            GameObject drone = w.Buy("Heal Drone", p);
-            w.Host.Wait(2.1f);
-            w.Run("on Heal Drone");
+            GameObject drone = w.BuyOn("Heal Drone", p);
             w.Host.Wait(2.5f);
             Assert.Equal(100, w.Get<PlayerHealth>(p).health);
             Assert.Equal(2, drone.GetComponent<StunDroneLogic>().charge);

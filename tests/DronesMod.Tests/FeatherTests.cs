@@ -24,9 +24,7 @@ namespace DronesMod.Tests
             string e = w.Spawn("enemy");
             GameObject monster = w.Host.Find(e);
             string before = Values(monster);
-            GameObject drone = w.Buy("Feather Monster Drone", e);
-            w.Host.Wait(2.1f);
-            w.Run("on Feather Monster Drone");
+            GameObject drone = w.BuyOn("Feather Monster Drone", e);
             w.Host.Wait(1.2f);
             Assert.Same(monster.GetComponentInChildren<PhysGrabObject>(), drone.GetComponent<ItemDrone>().magnetTargetPhysGrabObject);
             Assert.Equal(6, drone.GetComponent<StunDroneLogic>().charge);
@@ -69,9 +67,7 @@ namespace DronesMod.Tests
             try
             {
                 string e = w.Spawn("enemy");
-                GameObject drone = w.Buy("Feather Monster Drone", e);
-                w.Host.Wait(2.1f);
-                World.Switch(drone, true);
+                GameObject drone = w.BuyOn("Feather Monster Drone", e);
                 w.Host.Wait(0.5f);
                 Assert.False(drone.GetComponent<ItemDrone>().magnetActive);
                 Assert.True(w.Get<PhysGrabObject>(e).timerDroneTargetDisable > 0f);

@@ -18,9 +18,7 @@ namespace DronesMod.Tests
         {
             StunDroneLogic.LuckWinChance = 1f;
             string v = w.Spawn("valuable", " 2000");
-            GameObject drone = w.Buy("Lucky Drone", v);
-            w.Host.Wait(2.1f);
-            w.Run("on Lucky Drone");
+            GameObject drone = w.BuyOn("Lucky Drone", v);
             w.Host.Wait(0.2f);
             Assert.Equal(3000f, w.Get<ValuableObject>(v).dollarValueCurrent);
             Assert.Equal(5, drone.GetComponent<StunDroneLogic>().charge);
@@ -59,9 +57,7 @@ namespace DronesMod.Tests
             try
             {
                 string v = w.Spawn("valuable", " 2000");
-                GameObject drone = w.Buy("Lucky Drone", v);
-                w.Host.Wait(2.1f);
-                World.Switch(drone, true);
+                GameObject drone = w.BuyOn("Lucky Drone", v);
                 w.Host.Wait(2.6f);
                 World.Switch(drone, true);
                 w.Host.Wait(0.2f);

@@ -47,11 +47,20 @@ namespace DronesMod.Tests
 
         public T Get<T>(string name) { return Host.Find(name).GetComponentInChildren<T>(); }
 
-        /// <summary>Bought and spawned next to NEAR; give it 2 s before switching it on, so its battery is set up.</summary>
+        /// <summary>Bought and spawned next to NEAR.</summary>
         public GameObject Buy(string item, string near)
         {
             Run("buy " + item + " " + near);
             return Host.Item(item);
+        }
+
+        /// <summary>Bought, given 2 s for its battery to be set up, then switched on.</summary>
+        public GameObject BuyOn(string item, string near)
+        {
+            GameObject drone = Buy(item, near);
+            Host.Wait(2.1f);
+            Switch(drone, true);
+            return drone;
         }
 
         public static void Switch(GameObject drone, bool on) { drone.GetComponent<ItemToggle>().ToggleItem(on, -1); }
