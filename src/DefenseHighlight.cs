@@ -17,6 +17,7 @@ namespace DronesMod
 
         private Light auraLight;
         private GameObject bubble;
+        private Material bubbleMat;
         private bool isHighlighted;
         private float nextRefresh;
         private float lastActive;
@@ -88,6 +89,7 @@ namespace DronesMod
             // shows the player inside.
             m.renderQueue = 3000;
             r.material = m;
+            bubbleMat = m;
         }
 
         private void Update()
@@ -143,6 +145,6 @@ namespace DronesMod
         /// Disabling or destroying the component must not leave the glow behind.
         /// </summary>
         private void OnDisable() { if (isHighlighted) { Restore(); isHighlighted = false; } }
-        private void OnDestroy() { if (isHighlighted) { Restore(); isHighlighted = false; } }
+        private void OnDestroy() { if (isHighlighted) { Restore(); isHighlighted = false; } if (bubbleMat != null) Object.Destroy(bubbleMat); }
     }
 }

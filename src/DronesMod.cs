@@ -406,7 +406,7 @@ namespace DronesMod
         /// <summary>
         /// Example key for a save named s1: "s1|itemsPurchased|Heal Drone".
         /// </summary>
-        private static readonly HashSet<string> restoredFor = new HashSet<string>();   // "file|field|drone", once per save
+        private static readonly HashSet<string> restoredFor = new HashSet<string>();   // "file|field|drone", once per load of the save
         private static readonly HashSet<string> seenPresent = new HashSet<string>();   // purchased in the previous tick (run is running)
         private static bool loaded, dirty;
         private static float next;
@@ -503,24 +503,25 @@ namespace DronesMod
                             continue;
                         }
 
-                        // 2) drone disappeared after a purchase => someone loaded ANOTHER save
+                        // 2) drone disappeared after a purchase => this save (the key holds its
+                        //    name) was loaded again, which resets the count: restore it below
                         if (seenPresent.Contains(key))
                         {
                             seenPresent.Remove(key);
-                            if (saved.Remove(key)) dirty = true;   // this save had no purchase anyway
-                            continue;
+                            restoredFor.Remove(key);
                         }
                         // 3) everything else: a fresh Restart, or a save loaded back after a
-                        //    while - restore once per save if it had a purchase
+                        //    while - restore once per load of the save if it had a purchase
                         if (restoredFor.Contains(key)) continue;
-                        // Marked before the lookup and never cleared, so each key is restored at
-                        // most once while the game runs, even when nothing was saved.
+                        // Marked before the lookup and cleared only by a drop to 0 above, so a
+                        // key is restored once each time its save is loaded, even when nothing
+                        // was saved.
                         restoredFor.Add(key);
                         int v;
                         if (saved.TryGetValue(key, out v) && v > 0)
                         {
-                            // Added to seenPresent so a later drop to 0 goes through the
-                            // save-switch branch instead of being restored.
+                            // Added to seenPresent so a later drop to 0 (the save loaded again)
+                            // is restored once more.
                             d[n] = v;
                             seenPresent.Add(key);
                             log.LogInfo("[PurchaseKeeper] restored " + n + " x" + v + " into " + f.Name + " (save '" + file + "')");

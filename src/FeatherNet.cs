@@ -243,7 +243,11 @@ namespace DronesMod
                 if (!overrideUsed)
                 {
                     FieldInfo fA = pgoType.GetField("OverrideAlwaysGrabbable", BF);
-                    if (fA != null && fA.FieldType == typeof(bool)) fA.SetValue(c, true);
+                    if (fA != null && fA.FieldType == typeof(bool))
+                    {
+                        if (!Recorded(en, c, fA)) en.grabOrig.Add(new object[] { c, fA, fA.GetValue(c) });
+                        fA.SetValue(c, true);
+                    }
                 }
                 // Logged once per process, for the first PhysGrabObject seen.
                 if (!logged)
@@ -258,7 +262,7 @@ namespace DronesMod
         }
 
         private static bool logged;
-        private static float nextSend;
+        private static readonly Dictionary<int, float> nextSend = new Dictionary<int, float>();
         private static bool warned;
 
         public static void Lighten(Enemy e, bool authority)
@@ -274,11 +278,11 @@ namespace DronesMod
             }
             else
             {
-                // Online, only the authority sends, at most once per 0.2 s in total across all
-                // monsters, since nextSend is shared. Receivers extend the effect by 0.5 s, so a
-                // steady stream keeps it alive.
-                if (!authority || Time.time < nextSend) return;
-                nextSend = Time.time + 0.2f;
+                // Online, only the authority sends, at most once per 0.2 s for each monster.
+                // Receivers extend the effect by 0.5 s, so a steady stream keeps it alive.
+                float due;
+                if (!authority || (nextSend.TryGetValue(root.GetInstanceID(), out due) && Time.time < due)) return;
+                nextSend[root.GetInstanceID()] = Time.time + 0.2f;
                 MpNet.BroadcastFeather(e);
             }
         }
@@ -464,7 +468,11 @@ namespace DronesMod
                             foreach (Component c in en.root.GetComponentsInChildren(pgoType, true))
                             {
                                 FieldInfo fMass = pgoType.GetField("massOriginal", BF);
-                                float om = fMass != null && fMass.FieldType == typeof(float)
+                                // A recorded PhysGrabObject's massOriginal was already scaled
+                                // above, so the recorded original is used.
+                                int pi = en.pgos.IndexOf(c);
+                                float om = pi >= 0 ? en.pgoMass[pi]
+                                    : fMass != null && fMass.FieldType == typeof(float)
                                     ? (float)fMass.GetValue(c) : 0f;
                                 if (om <= 0f) continue;
                                 StunDroneLogic.CallMethodPublic(c, "OverrideMass",

@@ -1,4 +1,6 @@
 using System.Linq;
+using System.Reflection;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -18,12 +20,17 @@ namespace DronesMod.Tests
                 + " " + g.massOriginal + " " + g.grabForceNeeded + " " + g.grabForceUngrabbable;
         }
 
+        static float massOverride;
+        static void OverrideMassSeen(float mass) { massOverride = mass; }
+
         [Fact]
         public void MonsterTurnsLightOnlyWhileAPlayerHoldsItAndGetsItsValuesBack()
         {
             string e = w.Spawn("enemy");
             GameObject monster = w.Host.Find(e);
             string before = Values(monster);
+            new Harmony("tests.overridemass").Patch(typeof(PhysGrabObject).GetMethod("OverrideMass"),
+                postfix: new HarmonyMethod(typeof(FeatherTests).GetMethod(nameof(OverrideMassSeen), BindingFlags.Static | BindingFlags.NonPublic)));
             GameObject drone = w.BuyOn("Feather Monster Drone", e);
             w.Host.Wait(1.2f);
             Assert.Same(monster.GetComponentInChildren<PhysGrabObject>(), drone.GetComponent<ItemDrone>().magnetTargetPhysGrabObject);
@@ -36,6 +43,7 @@ namespace DronesMod.Tests
             Assert.Equal(new[] { 0.5f, 1f }, rbs.Select(r => (float)System.Math.Round(r.mass, 3)));
             Assert.All(rbs, r => { Assert.Equal(5f, r.maxLinearVelocity); Assert.Equal(3f, r.linearDamping); });
             Assert.Equal(0.2f, w.Get<PhysGrabObject>(e).grabForceNeeded, 4);
+            Assert.Equal(1f, massOverride, 3);
             Assert.True(w.Get<Enemy>(e).IsStunned());
             Assert.Equal(5, drone.GetComponent<StunDroneLogic>().charge);
 
@@ -44,6 +52,23 @@ namespace DronesMod.Tests
             Assert.Equal(before, Values(monster));
             Assert.False(w.Get<Enemy>(e).IsStunned());
             w.Done(drone);
+        }
+
+        [Fact]
+        public void InARoomEveryHeldMonsterIsSentAndTurnsLight()
+        {
+            string e1 = w.Spawn("enemy"), e2 = w.Spawn("enemy");
+            w.Run("room on");
+            try
+            {
+                GameObject d1 = w.BuyOn("Feather Monster Drone", e1), d2 = w.BuyOn("Feather Monster Drone", e2);
+                w.Run("grab me " + e1);
+                w.Run("grab me " + e2);
+                w.Host.Wait(1.1f);
+                Assert.All(new[] { e1, e2 }, e => Assert.True(FeatherNet.IsLight(w.Host.Find(e).transform)));
+                w.Done(d1, d2);
+            }
+            finally { w.Run("room off"); }
         }
 
         [Fact]

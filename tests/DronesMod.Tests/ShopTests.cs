@@ -57,6 +57,9 @@ namespace DronesMod.Tests
             GameObject drone = w.Buy("Heal Drone", p);
             w.Host.Wait(1.1f);
             Assert.Contains("s5|itemsPurchased|Heal Drone=1", Purchases);
+            w.Run("load s5");
+            w.Host.Wait(1.1f);
+            Assert.Equal(1, StatsManager.instance.itemsPurchased["Heal Drone"]);
             w.Run("load s6");
             w.Host.Wait(1.1f);
             Assert.False(StatsManager.instance.itemsPurchased.ContainsKey("Heal Drone"));
@@ -65,7 +68,7 @@ namespace DronesMod.Tests
         }
 
         [Fact]
-        public void SavedCountIsPutBackOnceWhenItsSaveIsLoaded()
+        public void SavedCountIsPutBackEachTimeItsSaveIsLoaded()
         {
             int mark = w.Host.Log.Count;
             w.Run("load s9");
@@ -76,8 +79,8 @@ namespace DronesMod.Tests
             Assert.False(StatsManager.instance.itemsPurchased.ContainsKey("Lucky Drone"));
             w.Run("load s9");
             w.Host.Wait(1.1f);
-            Assert.False(StatsManager.instance.itemsPurchased.ContainsKey("Lucky Drone"));
-            Assert.Single(w.LogSince(mark), l => l.Contains("[PurchaseKeeper] restored"));
+            Assert.Equal(2, StatsManager.instance.itemsPurchased["Lucky Drone"]);
+            Assert.Equal(2, w.LogSince(mark).Count(l => l.Contains("[PurchaseKeeper] restored")));
             Assert.Contains(w.LogSince(mark), l => l.EndsWith("[PurchaseKeeper] restored Lucky Drone x2 into itemsPurchased (save 's9')"));
         }
     }
