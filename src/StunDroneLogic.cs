@@ -132,7 +132,7 @@ namespace DronesMod
             gravLogged=true;
         }
         // each drone variant has its own color
-        Color Orange { get { return Feather?SkyC:(Luck?GoldC:(Defense?DarkBlueC:(Heal?GreenC:OrangeC))); } }
+        Color DroneColor { get { return Feather?SkyC:(Luck?GoldC:(Defense?DarkBlueC:(Heal?GreenC:OrangeC))); } }
         void ApplyColors()
         {
             // emission color on the non-main parts
@@ -144,12 +144,12 @@ namespace DronesMod
                 // Renderer.material gives this renderer its own material instance, so tinting one
                 // drone leaves others sharing the material unchanged.
                 var mat=r.material;
-                if(mat.HasProperty("_EmissionColor")) mat.SetColor("_EmissionColor",Orange);
+                if(mat.HasProperty("_EmissionColor")) mat.SetColor("_EmissionColor",DroneColor);
             }
             // lines, lights and particles - same color everywhere
-            foreach(var l in GetComponentsInChildren<Light>(true)) l.color=Orange;
-            foreach(var lr in GetComponentsInChildren<LineRenderer>(true)) { lr.startColor=Orange; lr.endColor=Orange; }
-            foreach(var ps in GetComponentsInChildren<ParticleSystem>(true)) { var m=ps.main; m.startColor=Orange; }
+            foreach(var l in GetComponentsInChildren<Light>(true)) l.color=DroneColor;
+            foreach(var lr in GetComponentsInChildren<LineRenderer>(true)) { lr.startColor=DroneColor; lr.endColor=DroneColor; }
+            foreach(var ps in GetComponentsInChildren<ParticleSystem>(true)) { var m=ps.main; m.startColor=DroneColor; }
         }
         void ApplyBatteryColor()
         {
@@ -167,7 +167,7 @@ namespace DronesMod
                         if(!( f.Name.Equals("batteryColor",StringComparison.OrdinalIgnoreCase)
                            || f.Name.Equals("batteryColorMain",StringComparison.OrdinalIgnoreCase)
                            || f.Name.Equals("batteryColorMedium",StringComparison.OrdinalIgnoreCase))) continue;
-                        f.SetValue(c,Orange);
+                        f.SetValue(c,DroneColor);
                     }
             }
             if(!batLogged) { batLogged=true; Debug.Log(sb.ToString()); }
@@ -315,7 +315,7 @@ namespace DronesMod
                     if(r is LineRenderer || r is ParticleSystemRenderer || r is TrailRenderer || Classify(r.transform)==Part.Skip) beamList.Add(r);
                 }
             }
-            var c=Orange;
+            var c=DroneColor;
             foreach(var r in beamList)
             {
                 if(r==null) continue;
@@ -348,8 +348,8 @@ namespace DronesMod
                     foreach(var f in t.GetFields(RB|BindingFlags.DeclaredOnly))
                     {
                         string n=f.Name.ToLower();
-                        if(f.FieldType==typeof(Color) && n.Contains("color")) { f.SetValue(m,Orange); if(!fieldColorLogged) sb.Append(typeName).Append('.').Append(f.Name).Append("; "); }
-                        else if(f.FieldType==typeof(Gradient) && (n.Contains("color")||n.Contains("gradient"))) { f.SetValue(m,SolidGradient(Orange)); if(!fieldColorLogged) sb.Append(typeName).Append('.').Append(f.Name).Append("(gradient); "); }
+                        if(f.FieldType==typeof(Color) && n.Contains("color")) { f.SetValue(m,DroneColor); if(!fieldColorLogged) sb.Append(typeName).Append('.').Append(f.Name).Append("; "); }
+                        else if(f.FieldType==typeof(Gradient) && (n.Contains("color")||n.Contains("gradient"))) { f.SetValue(m,SolidGradient(DroneColor)); if(!fieldColorLogged) sb.Append(typeName).Append('.').Append(f.Name).Append("(gradient); "); }
                     }
             }
             if(!fieldColorLogged) { fieldColorLogged=true; Debug.Log(sb.ToString()); }
@@ -609,7 +609,7 @@ namespace DronesMod
             if(comp==null) { if(!healWarned){healWarned=true;Debug.LogWarning("[HealDrone] PlayerHealth not found");} return; }
             // True when either overload ran without throwing: first any Heal with at least two
             // parameters, given (amount, true), then any with at least one.
-            if((!CallMethod(comp,"Heal",HealAmount,true) && !CallMethod(comp,"Heal",HealAmount)) == false)
+            if(CallMethod(comp,"Heal",HealAmount,true) || CallMethod(comp,"Heal",HealAmount))
             {
                 charge--; // a charge is used only when a heal actually happened
                 Debug.Log("[HealDrone] healed "+HealAmount+" HP, charge="+charge);
@@ -998,9 +998,9 @@ namespace DronesMod
         {
             var tt=Registrar.FindType("EnemyParent");
             if(tt!=null) { var parent=e.GetComponentInParent(tt); if(parent!=null) return parent.transform; }
-            Transform physic=null;
-            for(var t=e.transform;t!=null;t=t.parent) if(t.name.StartsWith("Enemy")) physic=t;
-            return physic!=null?physic:e.transform.root;
+            Transform outermost=null;
+            for(var t=e.transform;t!=null;t=t.parent) if(t.name.StartsWith("Enemy")) outermost=t;
+            return outermost!=null?outermost:e.transform.root;
         }
         // root of a target: the enemy root for monsters, the scene root otherwise
         static Transform TargetRoot(Component c) { return c is Enemy ? EnemyRoot(c) : c.transform.root; }
