@@ -182,9 +182,9 @@ namespace DronesMod
                         dbg += "[" + iname + "/" + objn + " go=" + (possible != null) + " drone=" + hasDrone + "] ";
                         if (!hasDrone) continue;
                         // rank: which targets does this drone hit
-                        ItemDrone dr0 = possible.GetComponentInChildren<ItemDrone>(true);
-                        int score = (GetB(dr0, "targetPlayers") ? 1 : 0) + (GetB(dr0, "targetEnemies") ? 1 : 0);
-                        dbg += "(players=" + GetB(dr0, "targetPlayers") + " enemies=" + GetB(dr0, "targetEnemies") + " valuables=" + GetB(dr0, "targetValuables") + ") ";
+                        ItemDrone drone = possible.GetComponentInChildren<ItemDrone>(true);
+                        int score = (GetB(drone, "targetPlayers") ? 1 : 0) + (GetB(drone, "targetEnemies") ? 1 : 0);
+                        dbg += "(players=" + GetB(drone, "targetPlayers") + " enemies=" + GetB(drone, "targetEnemies") + " valuables=" + GetB(drone, "targetValuables") + ") ";
                         // Prefer is a case-insensitive substring test over the item and object
                         // names; an empty Prefer adds nothing.
                         if (Prefer.Length > 0 && (iname + " " + objn).ToLower().IndexOf(Prefer.ToLower()) >= 0) score += 10;
@@ -209,12 +209,12 @@ namespace DronesMod
                 // requires.
                 UnityEngine.Object.DontDestroyOnLoad(holder);
                 GameObject ourGo = UnityEngine.Object.Instantiate(bestGo, holder.transform);
-                ((UnityEngine.Object)ourGo).name = NewAsset;
+                ourGo.name = NewAsset;
                 ourGo.AddComponent(logicType);
 
                 // ---- step 2: clone the item so the shop shows our drone ----
                 object ourItem = UnityEngine.Object.Instantiate(best as UnityEngine.Object);
-                ((UnityEngine.Object)ourItem as UnityEngine.Object).name = NewAsset;
+                ((UnityEngine.Object)ourItem).name = NewAsset;
                 SetS(ourItem, "itemName", NewName);
                 SetS(ourItem, "itemAssetName", NewAsset);
                 // set our own price range (keep the vanilla drones' shape, shift it up)
@@ -226,7 +226,7 @@ namespace DronesMod
                     {
                         // The value object is cloned before writing, so the new range does not
                         // change the price of the drone it was copied from.
-                        object ourVal = UnityEngine.Object.Instantiate(origVal as UnityEngine.Object);
+                        object ourVal = UnityEngine.Object.Instantiate(origVal);
                         FieldInfo vmin = Fld(ourVal.GetType(), "valueMin");
                         FieldInfo vmax = Fld(ourVal.GetType(), "valueMax");
                         float origMin = vmin != null ? (float)vmin.GetValue(ourVal) : 0f;
@@ -244,13 +244,13 @@ namespace DronesMod
                         {
                             try
                             {
-                                Type smT2 = typeof(StatsManager).Assembly.GetType("ShopManager");
-                                FieldInfo smInst = smT2 != null ? smT2.GetField("instance", BF) : null;
-                                object smGo = smInst != null ? smInst.GetValue(null) : null;
-                                FieldInfo mulF = smT2 != null ? smT2.GetField("itemValueMultiplier", BF) : null;
-                                if (smGo != null && mulF != null && mulF.FieldType == typeof(float))
+                                Type shopType = typeof(StatsManager).Assembly.GetType("ShopManager");
+                                FieldInfo instF = shopType != null ? shopType.GetField("instance", BF) : null;
+                                object shop = instF != null ? instF.GetValue(null) : null;
+                                FieldInfo mulF = shopType != null ? shopType.GetField("itemValueMultiplier", BF) : null;
+                                if (shop != null && mulF != null && mulF.FieldType == typeof(float))
                                 {
-                                    float m0 = (float)mulF.GetValue(smGo); if (m0 > 0f) mult = m0;
+                                    float m0 = (float)mulF.GetValue(shop); if (m0 > 0f) mult = m0;
                                 }
                             }
                             catch { }
@@ -340,7 +340,7 @@ namespace DronesMod
         private static bool HasItem(System.Collections.Generic.IEnumerable<Item> vals, string name)
         {
             foreach (Item it in vals)
-                if ((UnityEngine.Object)it != (UnityEngine.Object)null && it.itemName == name) return true;
+                if (it != null && it.itemName == name) return true;
             return false;
         }
 
@@ -352,9 +352,8 @@ namespace DronesMod
             try
             {
                 StatsManager sm = StatsManager.instance;
-                // The cast makes the comparison use Unity's null check, which also treats a
-                // destroyed object as null.
-                if ((UnityEngine.Object)sm == (UnityEngine.Object)null) return;   // retry
+                // Unity's null check also treats a destroyed object as null.
+                if (sm == null) return;   // retry
                 var present = new List<string>();
                 foreach (string n in Names)
                     if (HasItem(sm.itemDictionary.Values, n)) present.Add(n);
@@ -375,7 +374,7 @@ namespace DronesMod
                         foreach (object o in dict.Values)
                         {
                             Item it = o as Item;
-                            if ((UnityEngine.Object)it != (UnityEngine.Object)null && it.itemName == n) { found = true; break; }
+                            if (it != null && it.itemName == n) { found = true; break; }
                         }
                         if (!found) { allThere = false; break; }
                     }
