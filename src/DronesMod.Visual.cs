@@ -175,7 +175,7 @@ namespace DronesMod
         Transform follow;
         Vector3 fallback;
         bool win;
-        bool bagShown;
+        bool resultShown;
         float[] flipT;
         int startIdx;
         int flipIdx;
@@ -199,10 +199,10 @@ namespace DronesMod
         public static void Spawn(Transform follow, Vector3 fallback, bool win, int layer)
         {
             if (sFrame == null) sFrame = Load("lk_frame.png", 0.66f);
-            if (sCash == null) sCash = Load("lk_cash.png", FadeTime);
-            if (sFire == null) sFire = Load("lk_fire.png", FadeTime);
-            if (sPlus == null) sPlus = Load("lk_plus.png", FadeTime);
-            if (sMinus == null) sMinus = Load("lk_minus.png", FadeTime);
+            if (sCash == null) sCash = Load("lk_cash.png", 0.4f);
+            if (sFire == null) sFire = Load("lk_fire.png", 0.4f);
+            if (sPlus == null) sPlus = Load("lk_plus.png", 0.4f);
+            if (sMinus == null) sMinus = Load("lk_minus.png", 0.4f);
             if (sCash == null || sFire == null || sPlus == null || sMinus == null) return;
             GameObject go = new GameObject("LuckIconPopup");
             go.layer = layer;
@@ -260,16 +260,16 @@ namespace DronesMod
             else if (el < SpinTime + LandTime)
             {
                 float lt = el - SpinTime;
-                if (lt < FadeTime) pop = 1f + 0.3f * Mathf.Sin(Mathf.Clamp01(lt / FadeTime) * 3.1415927f);
+                if (lt < FadeTime) pop = 1f + 0.3f * Mathf.Sin(Mathf.Clamp01(lt / FadeTime) * Mathf.PI);
                 else
                 {
-                    if (!bagShown) { bagShown = true; icon.sprite = win ? sPlus : sMinus; }
-                    pop = 1f + FadeTime * Mathf.Sin(Mathf.Clamp01((lt - FadeTime) / (LandTime - FadeTime)) * 3.1415927f);
+                    if (!resultShown) { resultShown = true; icon.sprite = win ? sPlus : sMinus; }
+                    pop = 1f + 0.4f * Mathf.Sin(Mathf.Clamp01((lt - FadeTime) / (LandTime - FadeTime)) * Mathf.PI);
                 }
             }
             else
             {
-                if (!bagShown) { bagShown = true; icon.sprite = win ? sPlus : sMinus; }
+                if (!resultShown) { resultShown = true; icon.sprite = win ? sPlus : sMinus; }
                 float hold = el - SpinTime - LandTime;
                 if (hold > HoldTime + FadeTime) { UnityEngine.Object.Destroy(gameObject); return; }
                 if (hold > HoldTime) alpha = 1f - (hold - HoldTime) / FadeTime;

@@ -118,6 +118,7 @@ namespace UnityEngine
 
     public static class Mathf
     {
+        public const float PI = 3.1415927f;
         public static float Max(float a, float b) { return a > b ? a : b; }
         public static int Max(int a, int b) { return a > b ? a : b; }
         public static float Min(float a, float b) { return a < b ? a : b; }
