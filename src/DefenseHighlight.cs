@@ -85,9 +85,9 @@ namespace DronesMod
                 m.SetInt("_Cull", (int)CullMode.Back);
                 m.SetInt("_ZWrite", 0);
             }
-            // 3000 is Unity's Transparent queue, drawn after opaque geometry so the 0.22 alpha
-            // shows the player inside.
-            m.renderQueue = 3000;
+            // The Transparent queue is drawn after opaque geometry, so the 0.22 alpha shows the
+            // player inside.
+            m.renderQueue = (int)RenderQueue.Transparent;
             r.material = m;
             bubbleMat = m;
         }

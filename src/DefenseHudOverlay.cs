@@ -145,10 +145,9 @@ namespace DronesMod
             // When the resource is missing or fails to decode, a fully transparent 32x32 texture
             // is cached. The badge stays invisible and the lookup is not retried.
             Texture2D fb = new Texture2D(32, 32, TextureFormat.RGBA32, false);
-            Color clear = new Color(0, 0, 0, 0);
             for (int y = 0; y < 32; y++)
                 for (int x = 0; x < 32; x++)
-                    fb.SetPixel(x, y, clear);
+                    fb.SetPixel(x, y, Color.clear);
             fb.Apply();
             shieldTex = fb;
             return shieldTex;

@@ -10,6 +10,7 @@ namespace UnityEngine.Rendering
 {
     public enum BlendMode { Zero = 0, One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
     public enum CullMode { Off = 0, Front = 1, Back = 2 }
+    public enum RenderQueue { Transparent = 3000 }
     public enum ShadowCastingMode { Off, On }
     public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
 }
