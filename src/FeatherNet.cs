@@ -17,7 +17,7 @@ namespace DronesMod
         private class Entry
         {
             /// <summary>
-            /// Entry lists are parallel and only appended to: rbs[i] pairs with orig[i],
+            /// Entry lists are parallel and only appended to: rbs[i] pairs with origMass[i],
             /// origMaxV[i], origDamp[i], origMaxAV[i] and origAngDamp[i], and pgos[i] pairs with
             /// pgoMass[i]. Adding to one list without the others breaks restoring.
             /// </summary>
@@ -33,7 +33,7 @@ namespace DronesMod
             public List<object[]> grabOrig = new List<object[]>();
             // rigidbodies in the monster tree + their original values
             public List<Rigidbody> rbs = new List<Rigidbody>();
-            public List<float> orig = new List<float>(), origMaxV = new List<float>(),
+            public List<float> origMass = new List<float>(), origMaxV = new List<float>(),
                                origDamp = new List<float>(), origMaxAV = new List<float>(),
                                origAngDamp = new List<float>();
         }
@@ -305,7 +305,7 @@ namespace DronesMod
                 foreach (Rigidbody rb in root.GetComponentsInChildren<Rigidbody>(true))
                 {
                     en.rbs.Add(rb);
-                    en.orig.Add(rb.mass);
+                    en.origMass.Add(rb.mass);
                     en.origMaxV.Add(rb.maxLinearVelocity);
                     en.origDamp.Add(rb.linearDamping);
                     en.origMaxAV.Add(rb.maxAngularVelocity);
@@ -352,7 +352,7 @@ namespace DronesMod
                     {
                         if (en.rbs.Contains(rb)) continue;
                         en.rbs.Add(rb);
-                        en.orig.Add(rb.mass);
+                        en.origMass.Add(rb.mass);
                         en.origMaxV.Add(rb.maxLinearVelocity);
                         en.origDamp.Add(rb.linearDamping);
                         en.origMaxAV.Add(rb.maxAngularVelocity);
@@ -380,8 +380,8 @@ namespace DronesMod
                     if (rb == null) continue;
                     // The mass floor keeps it positive: with scale 0.1 a mass of 2 becomes 0.2,
                     // and with scale 0 it becomes 0.0005.
-                    rb.mass = on ? Mathf.Max(0.0005f, en.orig[i] * StunDroneLogic.FeatherMassScale)
-                                 : en.orig[i];
+                    rb.mass = on ? Mathf.Max(0.0005f, en.origMass[i] * StunDroneLogic.FeatherMassScale)
+                                 : en.origMass[i];
                     // Min on speed caps and Max on damping mean lightening never makes a monster
                     // faster or less damped than it already was.
                     rb.maxLinearVelocity = on ? Mathf.Min(en.origMaxV[i], StunDroneLogic.FeatherMaxSpeed)

@@ -1055,11 +1055,11 @@ namespace DronesMod
             bool anyLine=false;
             // If the target root has no active renderer, a 0.5 m box at its position is used.
             // Lines and particles are left out so the drone's own beam cannot enlarge the target.
-            var tcb=new Bounds(tc.transform.position,Vector3.one*0.5f); bool tcbSet=true;
+            var targetBounds=new Bounds(tc.transform.position,Vector3.one*0.5f); bool boundsIsDefault=true;
             foreach(var r in TargetRoot(tc).GetComponentsInChildren<Renderer>(false))
             {
                 if(r==null || r is ParticleSystemRenderer || r is LineRenderer) continue;
-                if(!tcbSet) tcb.Encapsulate(r.bounds); else { tcb=r.bounds; tcbSet=false; } // the first renderer replaces the default bounds
+                if(!boundsIsDefault) targetBounds.Encapsulate(r.bounds); else { targetBounds=r.bounds; boundsIsDefault=false; } // the first renderer replaces the default bounds
             }
             foreach(var lr in GetComponentsInChildren<LineRenderer>(false)) // own lines only
             {
@@ -1069,7 +1069,7 @@ namespace DronesMod
                 Vector3 p0=lr.GetPosition(0), p1=lr.GetPosition(lr.positionCount-1);
                 if(!lr.useWorldSpace) { p0=lr.transform.TransformPoint(p0); p1=lr.transform.TransformPoint(p1); }
                 if(Vector3.Distance(p0,p1)<0.3f) continue; // degenerate line - not aimed yet
-                if(tcb.SqrDistance(p0)<4f || tcb.SqrDistance(p1)<4f) // beam starts or ends within 2 m of the target
+                if(targetBounds.SqrDistance(p0)<4f || targetBounds.SqrDistance(p1)<4f) // beam starts or ends within 2 m of the target
                     return true;
             }
             if(!anyLine && Time.time>nextBeamLog)
