@@ -213,8 +213,8 @@ namespace DronesMod
                 ourGo.AddComponent(logicType);
 
                 // ---- step 2: clone the item so the shop shows our drone ----
-                object ourItem = UnityEngine.Object.Instantiate(best as UnityEngine.Object);
-                ((UnityEngine.Object)ourItem).name = NewAsset;
+                UnityEngine.Object ourItem = UnityEngine.Object.Instantiate(best as UnityEngine.Object);
+                ourItem.name = NewAsset;
                 SetS(ourItem, "itemName", NewName);
                 SetS(ourItem, "itemAssetName", NewAsset);
                 // set our own price range (keep the vanilla drones' shape, shift it up)
